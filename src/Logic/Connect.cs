@@ -2,7 +2,7 @@ using System;
 using System.Runtime.InteropServices;
 
 using Extensibility;
-using Microsoft.Office.Core;
+using Microsoft.VisualStudio.CommandBars;
 using EnvDTE;
 
 using CodePsy.UI;

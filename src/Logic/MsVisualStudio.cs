@@ -151,7 +151,7 @@ namespace CodePsy.Logic
 		{
 			if(m_dte.ActiveDocument != null)
 			{
-				HookEditor(new IntPtr(m_dte.MainWindow.HWnd), m_dte.ActiveDocument.ActiveWindow.Caption, m_dte.DisplayMode);
+				HookEditor(m_dte.MainWindow.HWnd, m_dte.ActiveDocument.ActiveWindow.Caption, m_dte.DisplayMode);
 			}
 		}
 
