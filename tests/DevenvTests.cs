@@ -2,7 +2,6 @@ using System;
 using System.Reflection;
 using System.Windows.Forms;
 using EnvDTE;
-using Microsoft.Win32;
 using VisualStudio;
 using Xunit;
 
@@ -131,7 +130,7 @@ namespace CodePsy.Tests
 			});
 			Assert.Equal(vsCommandStatus.vsCommandStatusSupported | vsCommandStatus.vsCommandStatusEnabled, m_devenv.Run(Command));
 			Assert.Equal(saved, shown);
-			Assert.Equal((!saved).ToString(), Registry.CurrentUser.OpenSubKey(@"Software\Veldavia\CodePsy\Options").GetValue("Padding"));
+			Assert.Equal((!saved).ToString(), OptionsTests.Stored("Padding"));
 			m_devenv.Type("if\t");
 			Assert.Equal(record, m_devenv.Record("Class1.cs"));
 		}
@@ -154,7 +153,7 @@ namespace CodePsy.Tests
 				Click(options, "m_close");
 			});
 			m_devenv.Run(Command);
-			Assert.Equal(new byte[] {1, 2, 3}, Registry.CurrentUser.OpenSubKey(@"Software\Veldavia\CodePsy\Options").GetValue("LicenseCode"));
+			Assert.Equal(new byte[] {1, 2, 3}, OptionsTests.Stored("LicenseCode"));
 			Assert.Equal("There is no license code.", shown);
 		}
 	}

@@ -5,9 +5,9 @@ namespace CodePsy.Tests
 {
 	public class OptionsTests
 	{
-		private static object Stored()
+		internal static object Stored(string name)
 		{
-			return Registry.CurrentUser.OpenSubKey(@"Software\Veldavia\CodePsy\Options").GetValue("LicenseCode");
+			return Registry.CurrentUser.OpenSubKey(@"Software\Veldavia\CodePsy\Options").GetValue(name);
 		}
 
 		[Fact]
@@ -23,7 +23,7 @@ namespace CodePsy.Tests
 		public void LicenseCodeIsStoredAsBytesAndReadsBackNullWhenItDoesNotDecrypt()
 		{
 			Logic.Options.LicenseCode = "1-2-3";
-			Assert.Equal(new byte[] {1, 2, 3}, Stored());
+			Assert.Equal(new byte[] {1, 2, 3}, Stored("LicenseCode"));
 			Assert.Null(Logic.Options.LicenseCode);
 		}
 
@@ -32,7 +32,7 @@ namespace CodePsy.Tests
 		{
 			Logic.Options.LicenseCode = "4-5";
 			Logic.Options.LicenseCode = "";
-			Assert.Equal(new byte[] {4, 5}, Stored());
+			Assert.Equal(new byte[] {4, 5}, Stored("LicenseCode"));
 		}
 	}
 }
