@@ -1,5 +1,6 @@
 using System;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Windows.Forms;
 using EnvDTE;
 using VisualStudio;
@@ -13,6 +14,14 @@ namespace CodePsy.Tests
 		private const string If = "(){Return}{{Return}{Return}}{Up}{Up}{Up}{End}{Left}";
 		private const string Command = "CodePsy.Connect.CodePsy";
 		private Devenv m_devenv = new Devenv();
+
+		private delegate IntPtr FocusHookProc(int nCode, IntPtr wParam, IntPtr lParam);
+
+		[DllImport("user32.dll")]
+		private static extern IntPtr SetWindowsHookEx(int idHook, FocusHookProc lpfn, IntPtr hmod, IntPtr dwThreadId);
+
+		[DllImport("user32.dll")]
+		private static extern int UnhookWindowsHookEx(IntPtr hhook);
 
 		public DevenvTests()
 		{
@@ -65,11 +74,27 @@ namespace CodePsy.Tests
 		}
 
 		[Fact]
-		public void FocusChangeReleasesTheEditorAndTheNextExpansionFindsTheActiveOne()
+		public void FocusChangeAndClosingReleaseTheEditorAndTheNextExpansionFindsTheActiveOne()
 		{
 			Typed("Class1.cs", "if\t");
 			Assert.Equal("if" + If, Typed("Class2.cs", "if\t"));
 			Assert.Equal("if" + If, m_devenv.Record("Class1.cs"));
+			Assert.True(m_devenv.Close("Class2.cs"));
+		}
+
+		[Fact]
+		public void FocusHookHandsOnTheAnswerOfAnOlderHookThatKeepsTheFocus()
+		{
+			FocusHookProc keep = (nCode, wParam, lParam) => new IntPtr(1);
+			m_devenv.Open("Class1.cs", false);
+			m_devenv.Disconnect();
+			IntPtr hook = SetWindowsHookEx(5, keep, IntPtr.Zero, IntPtr.Zero);
+			m_devenv.Connect();
+			m_devenv.Open("Class2.cs", false);
+			UnhookWindowsHookEx(hook);
+			GC.KeepAlive(keep);
+			m_devenv.Type("x");
+			Assert.Equal("x", m_devenv.Record("Class1.cs"));
 		}
 
 		[Theory]

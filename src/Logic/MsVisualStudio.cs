@@ -22,7 +22,7 @@ namespace CodePsy.Logic
 			}
 		}
 
-		private delegate void WindowHookProc(int nCode, IntPtr wParam, IntPtr lParam);
+		private delegate IntPtr WindowHookProc(int nCode, IntPtr wParam, IntPtr lParam);
 		private delegate int KeyboardHookProc(int nCode, int wParam, int lParam);
 		private delegate int EditorHookProc(IntPtr hwnd, int uMsg, IntPtr wParam, IntPtr lParam);
 
@@ -111,14 +111,14 @@ namespace CodePsy.Logic
 			m_windowHandle = SetWindowsHookEx(HookType.WH_CBT, m_windowHookProc, IntPtr.Zero, new IntPtr(GetCurrentThreadId()));
 		}
 
-		private void WindowChanged(int nCode, IntPtr wParam, IntPtr lParam)
+		private IntPtr WindowChanged(int nCode, IntPtr wParam, IntPtr lParam)
 		{
 			if(nCode == HCBT_SETFOCUS)
 			{
-				EditorEvent(m_editorHandle, WM_DESTROY, IntPtr.Zero, IntPtr.Zero);
+				EditorEvent(IntPtr.Zero, WM_DESTROY, IntPtr.Zero, IntPtr.Zero);
 			}
 
-			CallNextHookEx(m_windowHandle, nCode, wParam, lParam);
+			return CallNextHookEx(m_windowHandle, nCode, wParam, lParam);
 		}
 
 		private void UnhookWindow()
@@ -134,12 +134,12 @@ namespace CodePsy.Logic
 
 		private int KeyboardKeyPressed(int nCode, int wParam, int lParam)
 		{
-			if(nCode == 3 && lParam > 0)
+			if(nCode == 3 && lParam > 0 && KeyPressed((char) wParam) != 0)
 			{
-				return KeyPressed((char) wParam);
+				return 1;
 			}
 
-			return 0;
+			return (int) CallNextHookEx(m_keyboardHandle, nCode, new IntPtr(wParam), new IntPtr(lParam));
 		}
 
 		private void UnhookKeyboard()
@@ -232,6 +232,8 @@ namespace CodePsy.Logic
 		{
 			if(uMsg == WM_DESTROY)
 			{
+				IntPtr previousEditorHandle = m_previousEditorHandle;
+
 				if(m_editorHandle != IntPtr.Zero)
 				{
 					SetWindowLong(m_editorHandle, GWL_WNDPROC, m_previousEditorHandle);
@@ -239,7 +241,7 @@ namespace CodePsy.Logic
 					m_previousEditorHandle = IntPtr.Zero;
 				}
 
-				return 0;
+				return hwnd == IntPtr.Zero ? 0 : CallWindowProc(previousEditorHandle, hwnd, uMsg, wParam, lParam);
 			}
 
 			return CallWindowProc(m_previousEditorHandle, hwnd, uMsg, wParam, lParam);

@@ -62,7 +62,10 @@ namespace VisualStudio
 		private static extern IntPtr FindWindowEx(IntPtr parent, IntPtr after, string className, string title);
 
 		[DllImport("user32.dll")]
-		private static extern void PressKey(IntPtr hwnd, int virtualKey, int character);
+		private static extern void DestroyWindow(IntPtr hwnd);
+
+		[DllImport("user32.dll")]
+		private static extern void PressKey(int virtualKey, int character);
 
 		[DllImport("user32.dll")]
 		private static extern void SetFocus(IntPtr hwnd);
@@ -70,6 +73,7 @@ namespace VisualStudio
 		[DllImport("user32.dll")]
 		private static extern void DispatchMessages();
 
+		private const int WM_DESTROY = 0x0002;
 		private const int WM_KEYDOWN = 0x0100;
 		private const int WM_CHAR = 0x0102;
 		private const string m_progId = "CodePsy.Connect";
@@ -175,8 +179,19 @@ namespace VisualStudio
 			{
 				m_records[hwnd].Append("{" + (key == Keys.Return ? "Return" : key.ToString()) + "}");
 			}
+			else if(msg == WM_DESTROY)
+			{
+				m_editors.Remove(m_editors.Single(editor => editor.Value == hwnd).Key);
+			}
 
 			return 0;
+		}
+
+		// Closes the document's editor window; the editor lets the document go when its destroy message reaches it.
+		public bool Close(string name)
+		{
+			DestroyWindow(m_editors[name]);
+			return !m_editors.ContainsKey(name);
 		}
 
 		public string Record(string name)
@@ -188,7 +203,7 @@ namespace VisualStudio
 		{
 			foreach(char c in text)
 			{
-				PressKey(m_editors[m_active], c == '\n' ? (int) Keys.Return : char.ToUpper(c), c < ' ' ? 0 : c);
+				PressKey(c == '\n' ? (int) Keys.Return : char.ToUpper(c), c < ' ' ? 0 : c);
 				DispatchMessages();
 			}
 		}

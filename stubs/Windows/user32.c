@@ -1,5 +1,5 @@
 /* Stand-in for Windows' user32.dll: a table of windows with their procedures, the keyboard and CBT hooks
-   and a message queue; CreateWindow, PressKey, SetFocus and DispatchMessages do for the Visual Studio
+   and a message queue; CreateWindow, DestroyWindow, PressKey, SetFocus and DispatchMessages do for the Visual Studio
    stand-in what Windows and the user would. */
 #include <stdint.h>
 #include <string.h>
@@ -7,12 +7,13 @@
 #define WH_KEYBOARD 2
 #define WH_CBT 5
 #define HCBT_SETFOCUS 9
+#define WM_DESTROY 0x0002
 #define WM_KEYDOWN 0x0100
 #define WM_CHAR 0x0102
 
 typedef int (*WindowProc)(intptr_t hwnd, int msg, intptr_t wParam, intptr_t lParam);
 typedef int (*KeyboardProc)(int nCode, int wParam, int lParam);
-typedef void (*CbtProc)(int nCode, intptr_t wParam, intptr_t lParam);
+typedef intptr_t (*CbtProc)(int nCode, intptr_t wParam, intptr_t lParam);
 
 static struct { intptr_t parent; char className[64]; char title[256]; intptr_t proc; } windows[4096];
 static int windowCount;
@@ -55,6 +56,12 @@ int CallWindowProc(intptr_t proc, intptr_t hwnd, int msg, intptr_t wParam, intpt
 	return ((WindowProc) proc)(hwnd, msg, wParam, lParam);
 }
 
+void DestroyWindow(intptr_t hwnd)
+{
+	CallWindowProc(windows[hwnd - 1].proc, hwnd, WM_DESTROY, 0, 0);
+	windows[hwnd - 1].parent = -1;
+}
+
 intptr_t SetWindowsHookEx(int type, void *proc, intptr_t module, intptr_t threadId)
 {
 	hooks[hookCount].type = type;
@@ -68,9 +75,22 @@ int UnhookWindowsHookEx(intptr_t hook)
 	return 1;
 }
 
+/* Windows calls the newest hook of a type alone; each hands on to the next older one through CallNextHookEx. */
+static intptr_t CallHook(int type, int below, int nCode, intptr_t wParam, intptr_t lParam)
+{
+	for(int i = below - 1; i >= 0; i--)
+	{
+		if(hooks[i].proc && hooks[i].type == type)
+		{
+			return type == WH_KEYBOARD ? ((KeyboardProc) hooks[i].proc)(nCode, wParam, lParam) : ((CbtProc) hooks[i].proc)(nCode, wParam, lParam);
+		}
+	}
+	return 0;
+}
+
 intptr_t CallNextHookEx(intptr_t hook, int nCode, intptr_t wParam, intptr_t lParam)
 {
-	return 0;
+	return CallHook(hooks[hook - 1].type, hook - 1, nCode, wParam, lParam);
 }
 
 int PostMessage(intptr_t hwnd, int msg, intptr_t wParam, intptr_t lParam)
@@ -82,29 +102,23 @@ int PostMessage(intptr_t hwnd, int msg, intptr_t wParam, intptr_t lParam)
 	return 1;
 }
 
-/* The keyboard hooks see the key first, as the host's message loop peeks it; a non-zero answer swallows it. */
-void PressKey(intptr_t hwnd, int virtualKey, int character)
+/* The key goes to the focused window; the keyboard hooks see it first, as the host's message loop peeks it, and a
+   non-zero answer swallows it. */
+void PressKey(int virtualKey, int character)
 {
-	for(int i = hookCount - 1; i >= 0; i--)
+	if(!CallHook(WH_KEYBOARD, hookCount, 3, virtualKey, 1))
 	{
-		if(hooks[i].proc && hooks[i].type == WH_KEYBOARD && ((KeyboardProc) hooks[i].proc)(3, virtualKey, 1))
-		{
-			return;
-		}
+		PostMessage(focus, character ? WM_CHAR : WM_KEYDOWN, character ? character : virtualKey, 0);
 	}
-	PostMessage(hwnd, character ? WM_CHAR : WM_KEYDOWN, character ? character : virtualKey, 0);
 }
 
+/* A CBT hook that answers non-zero keeps the focus where it is. */
 void SetFocus(intptr_t hwnd)
 {
-	for(int i = hookCount - 1; i >= 0; i--)
+	if(!CallHook(WH_CBT, hookCount, HCBT_SETFOCUS, hwnd, focus))
 	{
-		if(hooks[i].proc && hooks[i].type == WH_CBT)
-		{
-			((CbtProc) hooks[i].proc)(HCBT_SETFOCUS, hwnd, focus);
-		}
+		focus = hwnd;
 	}
-	focus = hwnd;
 }
 
 void DispatchMessages(void)
