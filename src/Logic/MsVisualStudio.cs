@@ -77,12 +77,12 @@ namespace CodePsy.Logic
 		private const int HCBT_SETFOCUS = 9;
 
 		private WindowHookProc m_windowHookProc;
-		private IntPtr m_windowHandle;
+		private IntPtr m_windowHookHandle;
 		private KeyboardHookProc m_keyboardHookProc;
-		private IntPtr m_keyboardHandle;
+		private IntPtr m_keyboardHookHandle;
 		private EditorHookProc m_editorHookProc;
 		private IntPtr m_editorHandle;
-		private IntPtr m_previousEditorHandle;
+		private IntPtr m_previousEditorProc;
 		private _DTE m_dte;
 		private string m_fileExtension;
 		private Hashtable m_patterns;
@@ -108,7 +108,7 @@ namespace CodePsy.Logic
 		private void HookWindow()
 		{
 			m_windowHookProc = new WindowHookProc(WindowChanged);
-			m_windowHandle = SetWindowsHookEx(HookType.WH_CBT, m_windowHookProc, IntPtr.Zero, new IntPtr(GetCurrentThreadId()));
+			m_windowHookHandle = SetWindowsHookEx(HookType.WH_CBT, m_windowHookProc, IntPtr.Zero, new IntPtr(GetCurrentThreadId()));
 		}
 
 		private IntPtr WindowChanged(int nCode, IntPtr wParam, IntPtr lParam)
@@ -118,18 +118,18 @@ namespace CodePsy.Logic
 				EditorEvent(IntPtr.Zero, WM_DESTROY, IntPtr.Zero, IntPtr.Zero);
 			}
 
-			return CallNextHookEx(m_windowHandle, nCode, wParam, lParam);
+			return CallNextHookEx(m_windowHookHandle, nCode, wParam, lParam);
 		}
 
 		private void UnhookWindow()
 		{
-			UnhookWindowsHookEx(m_windowHandle);
+			UnhookWindowsHookEx(m_windowHookHandle);
 		}
 
 		private void HookKeyboard()
 		{
 			m_keyboardHookProc = new KeyboardHookProc(KeyboardKeyPressed);
-			m_keyboardHandle = SetWindowsHookEx(HookType.WH_KEYBOARD, m_keyboardHookProc, IntPtr.Zero, new IntPtr(GetCurrentThreadId()));
+			m_keyboardHookHandle = SetWindowsHookEx(HookType.WH_KEYBOARD, m_keyboardHookProc, IntPtr.Zero, new IntPtr(GetCurrentThreadId()));
 		}
 
 		private int KeyboardKeyPressed(int nCode, int wParam, int lParam)
@@ -139,12 +139,12 @@ namespace CodePsy.Logic
 				return 1;
 			}
 
-			return (int) CallNextHookEx(m_keyboardHandle, nCode, new IntPtr(wParam), new IntPtr(lParam));
+			return (int) CallNextHookEx(m_keyboardHookHandle, nCode, new IntPtr(wParam), new IntPtr(lParam));
 		}
 
 		private void UnhookKeyboard()
 		{
-			UnhookWindowsHookEx(m_keyboardHandle);
+			UnhookWindowsHookEx(m_keyboardHookHandle);
 		}
 
 		private void HookEditor()
@@ -225,26 +225,26 @@ namespace CodePsy.Logic
 			}
 
 			m_editorHookProc = new EditorHookProc(EditorEvent);
-			m_previousEditorHandle = SetWindowLong(m_editorHandle, GWL_WNDPROC, m_editorHookProc);
+			m_previousEditorProc = SetWindowLong(m_editorHandle, GWL_WNDPROC, m_editorHookProc);
 		}
 
 		protected virtual int EditorEvent(IntPtr hwnd, int uMsg, IntPtr wParam, IntPtr lParam)
 		{
 			if(uMsg == WM_DESTROY)
 			{
-				IntPtr previousEditorHandle = m_previousEditorHandle;
+				IntPtr previousEditorProc = m_previousEditorProc;
 
 				if(m_editorHandle != IntPtr.Zero)
 				{
-					SetWindowLong(m_editorHandle, GWL_WNDPROC, m_previousEditorHandle);
+					SetWindowLong(m_editorHandle, GWL_WNDPROC, m_previousEditorProc);
 					m_editorHandle = IntPtr.Zero;
-					m_previousEditorHandle = IntPtr.Zero;
+					m_previousEditorProc = IntPtr.Zero;
 				}
 
-				return hwnd == IntPtr.Zero ? 0 : CallWindowProc(previousEditorHandle, hwnd, uMsg, wParam, lParam);
+				return hwnd == IntPtr.Zero ? 0 : CallWindowProc(previousEditorProc, hwnd, uMsg, wParam, lParam);
 			}
 
-			return CallWindowProc(m_previousEditorHandle, hwnd, uMsg, wParam, lParam);
+			return CallWindowProc(m_previousEditorProc, hwnd, uMsg, wParam, lParam);
 		}
 
 		private void WriteSpecialCharacter(int specialCharacter)
@@ -284,12 +284,12 @@ namespace CodePsy.Logic
 		protected MsVisualStudio(_DTE dte)
 		{
 			m_windowHookProc = null;
-			m_windowHandle = IntPtr.Zero;
+			m_windowHookHandle = IntPtr.Zero;
 			m_keyboardHookProc = null;
-			m_keyboardHandle = IntPtr.Zero;
+			m_keyboardHookHandle = IntPtr.Zero;
 			m_editorHookProc = null;
 			m_editorHandle = IntPtr.Zero;
-			m_previousEditorHandle = IntPtr.Zero;
+			m_previousEditorProc = IntPtr.Zero;
 			m_dte = dte;
 			m_fileExtension = "";
 			m_patterns = new Hashtable();
