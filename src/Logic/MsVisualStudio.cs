@@ -41,10 +41,11 @@ namespace CodePsy.Logic
 		[DllImport("kernel32")]
 		private static extern int GetCurrentThreadId();
 
-		private enum HookType : int
+		private enum HookType
 		{
-			WH_KEYBOARD = 2,WH_CBT = 5}
-		;
+			WH_KEYBOARD = 2,
+			WH_CBT = 5
+		}
 
 		[DllImport("user32.dll", EntryPoint = "SetWindowsHookEx", CharSet = CharSet.Auto)]
 		private static extern IntPtr SetWindowsHookEx(HookType idHook, Delegate lpfn, IntPtr hmod, IntPtr dwThreadId);
@@ -260,7 +261,7 @@ namespace CodePsy.Logic
 		{
 			if(EditorHandle != IntPtr.Zero)
 			{
-				PostMessage(EditorHandle, WM_CHAR, new IntPtr((int) aChar), IntPtr.Zero);
+				PostMessage(EditorHandle, WM_CHAR, new IntPtr(aChar), IntPtr.Zero);
 			}
 		}
 
